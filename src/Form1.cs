@@ -26,6 +26,8 @@ namespace bm95chat
         string IniPath = null;
         string Username = null;
         string Password = null;
+        string ServerHost = null;
+        string UpdateURL = null;
         bool NeedClose = false;
         bool NeedAuth = true;
         bool Started = false;
@@ -72,6 +74,8 @@ namespace bm95chat
 
             this.Username = this.IniReadValue("BMUDP", "User");
             this.Password = this.IniReadValue("BMUDP", "Password");
+            this.ServerHost = this.IniReadValue("BMUDP", "Server");
+            this.UpdateURL = this.IniReadValue("BMUDP", "Update");
 
             InitializeComponent();
 
@@ -263,7 +267,7 @@ namespace bm95chat
             {
                 int isNeedUpdate = 0;
                 int DSIZE = 16;
-                String URL = "https://club.example:7895/";
+                String URL = UpdateURL.Length > 0 ? UpdateURL : "https://club.example:7895/";
                 try
                 {
                     Stream us = wc.OpenRead(URL + "?vcheck=2&md5=" + md5);
@@ -374,7 +378,7 @@ namespace bm95chat
                         {
                             WriteInfo("Подключение...");
                             ServerConnection = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
-                            ServerConnection.Connect("203.0.113.10", 7896);
+                            ServerConnection.Connect(ServerHost.Length > 0 ? ServerHost : "203.0.113.10", 7896);
                             NeedAuth = true;
                             ServerConnection.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.KeepAlive, (int)1);
                         }
@@ -479,9 +483,7 @@ namespace bm95chat
                                 }
                                 if (invokeRead.Contains(ServerConnection))
                                 {
-                                    byte[] inlen = BitConverter.GetBytes((int)0);
-                                    ServerConnection.IOControl(IOControlCode.DataToRead, null, inlen);
-                                    uint available = BitConverter.ToUInt32(inlen, 0);
+                                    uint available = (uint)ServerConnection.Available;
                                     if (available == 0)
                                     {
                                         WriteError("Соединение потеряно. Повторная попытка подключения через несколько секунд.");
