@@ -19,11 +19,11 @@ def packet(kind, data=b""):
     return struct.pack("<BBI", 0x01, kind, len(data)) + data
 
 
-def send_to(names, data):
-    for name in names:
+def send_all(data):
+    for client in clients.values():
         try:
-            clients[name].sendall(data)
-        except (OSError, KeyError):
+            client.sendall(data)
+        except OSError:
             pass
 
 
@@ -54,7 +54,7 @@ class Chat(socketserver.BaseRequestHandler):
                     code = 0x02
                 else:
                     code, name = 0x01, user
-                    send_to(clients, packet(0x02, name.encode("latin-1") + b"\0"))
+                    send_all(packet(0x02, name.encode("latin-1") + b"\0"))
                     clients[name] = self.request
                 self.request.sendall(bytes([0x01, 0x01, code, 0, 0, 0]))
                 if name:
@@ -65,14 +65,14 @@ class Chat(socketserver.BaseRequestHandler):
                 text = data.split(b"\0")[0]
                 if kind == 0x03 and text:
                     with lock:
-                        send_to(clients, packet(0x03, name.encode("latin-1") + b"\0" + text + b"\0"))
+                        send_all(packet(0x03, name.encode("latin-1") + b"\0" + text + b"\0"))
         except (ConnectionError, OSError, struct.error):
             pass
         finally:
             if name:
                 with lock:
                     del clients[name]
-                    send_to(clients, packet(0x04, name.encode("latin-1") + b"\0"))
+                    send_all(packet(0x04, name.encode("latin-1") + b"\0"))
 
 
 class Update(http.server.BaseHTTPRequestHandler):
@@ -107,5 +107,5 @@ if __name__ == "__main__":
         if len(words) == 2 and words[0] == "games" and words[1].isdigit():
             with lock:
                 games = int(words[1])
-                send_to(clients, packet(0x05, struct.pack("<I", games)))
+                send_all(packet(0x05, struct.pack("<I", games)))
     threading.Event().wait()
