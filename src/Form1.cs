@@ -275,6 +275,7 @@ namespace bm95chat
                     byte[] buf = new byte[DSIZE];
                     int saved = us.Read(buf, 0, DSIZE);
                     string Text = System.Text.Encoding.ASCII.GetString(buf, 0, saved);
+                    us.Close();
                     isNeedUpdate = int.Parse(Text);
                 }
                 catch (Exception)
@@ -308,11 +309,12 @@ namespace bm95chat
                         else
                         {
                             String tempFile = Path.GetTempFileName();
+                            FileStream s = null;
                             try
                             {
                                 System.IO.File.Delete(tempFile);
 
-                                FileStream s = System.IO.File.OpenWrite(tempFile);
+                                s = System.IO.File.OpenWrite(tempFile);
                                 byte[] buf = new byte[4096];
                                 while (true)
                                 {
@@ -328,7 +330,15 @@ namespace bm95chat
 
                                 String executablePath = System.IO.Path.ChangeExtension(Application.ExecutablePath, "tmp");
                                 System.IO.File.Move(Application.ExecutablePath, executablePath);
-                                System.IO.File.Move(tempFile, Application.ExecutablePath);
+                                try
+                                {
+                                    System.IO.File.Move(tempFile, Application.ExecutablePath);
+                                }
+                                catch (Exception)
+                                {
+                                    System.IO.File.Move(executablePath, Application.ExecutablePath);
+                                    throw;
+                                }
 
                                 WriteInfo("Обновление успешно установлено. Запустите программу заново.");
                                 NeedClose = true;
@@ -344,6 +354,11 @@ namespace bm95chat
                             }
                             catch (Exception)
                             {
+                                if (s != null)
+                                {
+                                    s.Close();
+                                }
+                                us.Close();
                                 err = true;
                             }
                         }
@@ -400,7 +415,7 @@ namespace bm95chat
                             string pass = Password;
                             writer.Write((byte)0x01); // протокол
                             writer.Write((byte)0x01); // пакет аутентификации
-                            writer.Write((uint)(user.Length + pass.Length + 2)); // размер пакета
+                            writer.Write((uint)(Encoding.UTF8.GetByteCount(user) + Encoding.UTF8.GetByteCount(pass) + 2)); // размер пакета
                             writer.Write(user.ToCharArray());
                             writer.Write((byte)0x00);
                             writer.Write(pass.ToCharArray());
@@ -440,7 +455,15 @@ namespace bm95chat
                     if (ServerConnection.Connected && Environment.TickCount - lastPing > 60000)
                     {
                         lastPing = Environment.TickCount;
-                        SendMessage("");
+                        try
+                        {
+                            SendMessage("");
+                        }
+                        catch (SocketException)
+                        {
+                            NeedAuth = true;
+                            ServerConnection.Close();
+                        }
                     }
 
 
@@ -475,8 +498,12 @@ namespace bm95chat
                                     // пишем, что в очереди есть
                                     while (Messages.Count > 0)
                                     {
-                                        string msg = Messages[0];
-                                        Messages.RemoveAt(0);
+                                        string msg;
+                                        lock (Messages)
+                                        {
+                                            msg = Messages[0];
+                                            Messages.RemoveAt(0);
+                                        }
                                         SendMessage(msg);
                                     }
                                     continue;
@@ -548,7 +575,10 @@ namespace bm95chat
                     return;
                 }
                 byte[] data = new byte[dataLength];
-                ServerConnection.Receive(data);
+                for (int got = 0, r = 1; got < data.Length && r > 0; got += r)
+                {
+                    r = ServerConnection.Receive(data, got, data.Length - got, SocketFlags.None);
+                }
                 HandleServerPacket(header, data);
             }
         }
@@ -638,7 +668,10 @@ namespace bm95chat
                 Message.Text = "";
                 if (msg.Length > 0)
                 {
-                    Messages.Add(msg);
+                    lock (Messages)
+                    {
+                        Messages.Add(msg);
+                    }
                 }
                 e.SuppressKeyPress = true; ;
             }

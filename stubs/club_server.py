@@ -48,7 +48,7 @@ class Chat(socketserver.BaseRequestHandler):
             user, password = (data.split(b"\0") + [b"", b""])[:2]
             user = user.decode("latin-1")
             with lock:
-                if kind != 0x01 or ACCOUNTS.get(user) != password.decode("latin-1"):
+                if kind != 0x01 or ACCOUNTS.get(user) != password.decode("utf-8", "replace"):
                     code = 0x00
                 elif user in clients:
                     code = 0x02

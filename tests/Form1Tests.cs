@@ -50,9 +50,9 @@ namespace bm95chat.Tests
             Directory.Delete(dir, true);
         }
 
-        void Start(Action<Form> run = null, string update = "http://127.0.0.1:1/")
+        void Start(Action<Form> run = null, string update = "http://127.0.0.1:1/", string password = "secret")
         {
-            File.WriteAllText(Path.Combine(dir, "bmudp.ini"), "[BMUDP]\r\nUser=alice\r\nPassword=secret\r\nServer=127.0.0.1\r\nUpdate=" + update + "\r\n");
+            File.WriteAllText(Path.Combine(dir, "bmudp.ini"), "[BMUDP]\r\nUser=alice\r\nPassword=" + password + "\r\nServer=127.0.0.1\r\nUpdate=" + update + "\r\n");
             if (run == null)
             {
                 run = Application.Run;
@@ -118,7 +118,7 @@ namespace bm95chat.Tests
             Assert.True(accepted.Wait(20000));
             server = accepted.Result;
             server.ReceiveTimeout = 20000;
-            string auth = Encoding.ASCII.GetString(ReadPacket(0x01));
+            string auth = Encoding.UTF8.GetString(ReadPacket(0x01));
             server.Send(new byte[] { 0x01, 0x01, code, 0, 0, 0 });
             return auth;
         }
@@ -153,14 +153,21 @@ namespace bm95chat.Tests
             return m;
         }
 
-        void Send(byte type, byte[] data)
+        // first > 0: the packet goes in two pieces, the first of that many bytes
+        void Send(byte type, byte[] data, int first = 0)
         {
-            server.Send(new byte[] { 0x01, type }.Concat(BitConverter.GetBytes(data.Length)).Concat(data).ToArray());
+            byte[] packet = new byte[] { 0x01, type }.Concat(BitConverter.GetBytes(data.Length)).Concat(data).ToArray();
+            if (first > 0)
+            {
+                server.Send(packet, first, SocketFlags.None);
+                Thread.Sleep(500);
+            }
+            server.Send(packet.Skip(first).ToArray());
         }
 
-        void Send(byte type, string data)
+        void Send(byte type, string data, int first = 0)
         {
-            Send(type, Encoding.ASCII.GetBytes(data));
+            Send(type, Encoding.ASCII.GetBytes(data), first);
         }
 
         string Base64(string text)
@@ -254,11 +261,12 @@ namespace bm95chat.Tests
         [InlineData(0x01, "Соединение установлено")]
         [InlineData(0x00, "Ошибка авторизации. Проверьте имя пользователя или пароль.")]
         [InlineData(0x02, "Пользователь уже в сети.")]
-        public void SignInSendsTheAccountAndShowsTheReply(byte code, string line)
+        [InlineData(0x01, "Соединение установлено", "пароль")]
+        public void SignInSendsTheAccountAndShowsTheReply(byte code, string line, string password = "secret")
         {
             Listen();
-            Start();
-            Assert.Equal("alice\0secret\0", SignIn(code));
+            Start(password: password);
+            Assert.Equal("alice\0" + password + "\0", SignIn(code));
             UntilChat(line);
         }
 
@@ -300,6 +308,8 @@ namespace bm95chat.Tests
             UntilChat("bob: hello");
             Send(0x03, "bob\0" + Base64("still here") + "\0");
             UntilChat("bob: still here");
+            Send(0x03, "bob\0" + Base64("in two pieces") + "\0", 10);
+            UntilChat("bob: in two pieces");
         }
 
         [Fact]
@@ -323,6 +333,17 @@ namespace bm95chat.Tests
             SignIn(0x01);
             server.Shutdown(SocketShutdown.Send);
             UntilChat("Соединение потеряно.");
+        }
+
+        [Fact]
+        public void ConnectionResetRightAfterSignInSignsInAgain()
+        {
+            Listen();
+            Start();
+            SignIn(0x01);
+            server.LingerState = new LingerOption(true, 0);
+            server.Close(); // the keepalive that follows the sign-in fails
+            Assert.Equal("alice\0secret\0", SignIn(0x01));
         }
     }
 }
