@@ -395,7 +395,7 @@ namespace bm95chat
                             ServerConnection = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
                             ServerConnection.Connect(ServerHost.Length > 0 ? ServerHost : "203.0.113.10", 7896);
                             NeedAuth = true;
-                            ServerConnection.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.KeepAlive, (int)1);
+                            ServerConnection.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.KeepAlive, 1);
                         }
                         catch (SocketException)
                         {
@@ -554,7 +554,7 @@ namespace bm95chat
             writer.Write((byte)0x01); // протокол
             writer.Write((byte)0x03); // тип данных
             char[] chars = b64s.ToCharArray();
-            writer.Write((int)(chars.Length + 1)); // размер
+            writer.Write(chars.Length + 1); // размер
             writer.Write(chars);
             writer.Write((byte)0x00);
             byte[] buf = mstream.ToArray();
@@ -673,7 +673,7 @@ namespace bm95chat
                         Messages.Add(msg);
                     }
                 }
-                e.SuppressKeyPress = true; ;
+                e.SuppressKeyPress = true;
             }
         }
 
