@@ -60,8 +60,8 @@ namespace bm95chat
         {
             try
             {
-                String executablePath = System.IO.Path.ChangeExtension(Application.ExecutablePath, "tmp");
-                System.IO.File.Delete(executablePath);
+                String oldExecutablePath = System.IO.Path.ChangeExtension(Application.ExecutablePath, "tmp");
+                System.IO.File.Delete(oldExecutablePath);
             }
             catch (Exception)
             {
@@ -274,9 +274,9 @@ namespace bm95chat
 
                     byte[] buf = new byte[DSIZE];
                     int saved = us.Read(buf, 0, DSIZE);
-                    string Text = System.Text.Encoding.ASCII.GetString(buf, 0, saved);
+                    string reply = System.Text.Encoding.ASCII.GetString(buf, 0, saved);
                     us.Close();
-                    isNeedUpdate = int.Parse(Text);
+                    isNeedUpdate = int.Parse(reply);
                 }
                 catch (Exception)
                 {
@@ -328,15 +328,15 @@ namespace bm95chat
                                 s.Close();
                                 us.Close();
 
-                                String executablePath = System.IO.Path.ChangeExtension(Application.ExecutablePath, "tmp");
-                                System.IO.File.Move(Application.ExecutablePath, executablePath);
+                                String oldExecutablePath = System.IO.Path.ChangeExtension(Application.ExecutablePath, "tmp");
+                                System.IO.File.Move(Application.ExecutablePath, oldExecutablePath);
                                 try
                                 {
                                     System.IO.File.Move(tempFile, Application.ExecutablePath);
                                 }
                                 catch (Exception)
                                 {
-                                    System.IO.File.Move(executablePath, Application.ExecutablePath);
+                                    System.IO.File.Move(oldExecutablePath, Application.ExecutablePath);
                                     throw;
                                 }
 
@@ -563,9 +563,9 @@ namespace bm95chat
 
         private void ReceivePacketAndHandle()
         {
-            byte[] header = new byte[6]; // header
-            int available = ServerConnection.Receive(header);
-            if (available == 6)
+            byte[] header = new byte[6];
+            int received = ServerConnection.Receive(header);
+            if (received == 6)
             {
                 uint dataLength = BitConverter.ToUInt32(header, 2);
                 if (header[0] != 0x01)
