@@ -239,10 +239,7 @@ namespace bm95chat
                 {
                     return null;
                 }
-                string ret2 = BitConverter.ToString(retVal);
-                ret2 = ret2.Replace("-", "");
-                ret2 = ret2.ToLower();
-                return ret2;
+                return BitConverter.ToString(retVal).Replace("-", "").ToLower();
             }
             catch (Exception)
             {
@@ -318,7 +315,7 @@ namespace bm95chat
                                 byte[] buf = new byte[4096];
                                 while (true)
                                 {
-                                    int saved = us.Read(buf, 0, 4096);
+                                    int saved = us.Read(buf, 0, buf.Length);
                                     if (saved <= 0)
                                     {
                                         break;
@@ -565,7 +562,7 @@ namespace bm95chat
         {
             byte[] header = new byte[6];
             int received = ServerConnection.Receive(header);
-            if (received == 6)
+            if (received == header.Length)
             {
                 uint dataLength = BitConverter.ToUInt32(header, 2);
                 if (header[0] != 0x01)
@@ -696,7 +693,7 @@ namespace bm95chat
         public string IniReadValue(string Section, string Key)
         {
             System.Text.StringBuilder temp = new System.Text.StringBuilder(255);
-            GetPrivateProfileString(Section, Key, "", temp, 255, this.IniPath);
+            GetPrivateProfileString(Section, Key, "", temp, temp.Capacity, this.IniPath);
             return temp.ToString();
         }
 
